@@ -290,11 +290,9 @@ namespace MsSqlGenerator
                     // entities.
                     if ("TABLE" == dr["TABLE_TYPE"].ToString())
                     {
-                        // Spaces in table names become "__" so the name is a valid C# identifier
-                        // and file name. Later steps reverse this with Replace("__", " ") to query
-                        // the real table, so a table whose name already holds "__" is looked up
-                        // under the wrong name.
-                        entityNames.Add(dr["TABLE_NAME"].ToString().Replace(" ", "__"));
+                        // The real table name is kept to query the table; spaces become "__" only
+                        // in the class and file name, so that it is a valid C# identifier.
+                        entityNames.Add(dr["TABLE_NAME"].ToString());
                         entityXMLnames.Append(string.Format("<Compile Include=\"{0}.cs\" />",
                             dr["TABLE_NAME"].ToString().Replace(" ", "__"))).Append(Environment.NewLine);
                     }
@@ -333,7 +331,7 @@ namespace MsSqlGenerator
                     com.Parameters.Clear();
                     // The command object is reused across tables, so parameters must be cleared
                     // before each table or AddWithValue would add a second @tableName.
-                    com.Parameters.AddWithValue("@tableName", tmpName.Replace("__", " "));
+                    com.Parameters.AddWithValue("@tableName", tmpName);
                     com.CommandText = sqlpk;
                     DataSet ds = new DataSet();
                     // The adapter opens and closes the connection itself when it is closed, which
@@ -381,10 +379,10 @@ namespace MsSqlGenerator
                         }
                         dr.Close();
                         // #TABNAME receives the real table name with spaces, while #ENTITYNAME and
-                        // the file name keep the "__" form.
+                        // the file name take the "__" form.
                         string entityString = Properties.Resources.Entity.Replace("#NS", projectName)
-                            .Replace("#TABNAME", tmpName.Replace("__", " ")).Replace("#ENTITYNAME", tmpName).Replace("#COLUMNS", columnElements.ToString());
-                        File.WriteAllText(projectPath + "\\" + tmpName + ".cs", entityString);
+                            .Replace("#TABNAME", tmpName).Replace("#ENTITYNAME", tmpName.Replace(" ", "__")).Replace("#COLUMNS", columnElements.ToString());
+                        File.WriteAllText(projectPath + "\\" + tmpName.Replace(" ", "__") + ".cs", entityString);
                     }
                     catch { }
                     finally { con.Close(); }
@@ -412,13 +410,11 @@ namespace MsSqlGenerator
                 case "nvarchar": csTypestring = "string"; break;
                 case "varbinary":
                 case "binary":
-                case "image": csTypestring = "byte[]"; break;
+                case "image":
+                case "timestamp": csTypestring = "byte[]"; break;
                 case "bit": csTypestring = "Boolean"; break;
                 case "smalldatetime":
-                case "datetime":
-                // timestamp is mapped to DateTime here, though the server stores it as a row
-                // version.
-                case "timestamp": csTypestring = "DateTime"; break;
+                case "datetime": csTypestring = "DateTime"; break;
                 case "decimal":
                 case "numeric":
                 case "money":
@@ -500,10 +496,11 @@ namespace MsSqlGenerator
             {
                 con.Open();
                 IDataReader dr = com.ExecuteReader();
+                // Each database name becomes a child of the server node, once however often the
+                // server is selected.
+                node.Nodes.Clear();
                 while (dr.Read())
                 {
-                    // Each database name becomes a child of the server node. Selecting the server
-                    // again adds the same names a second time.
                     node.Nodes.Add(dr["Name"].ToString());
                 }
                 dr.Close();
