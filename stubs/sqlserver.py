@@ -99,34 +99,17 @@ class Databases:
 
 
 def rpc_parameters(data, pos):
-    """Reads the parameters of an RPC request: a list of (name, value)."""
+    """Reads the NVARCHAR parameters of an RPC request, as Mono's SqlClient sends them: a list of (name, value)."""
     found = []
     while pos < len(data):
         length = data[pos]
         name = data[pos + 1:pos + 1 + 2 * length].decode("utf-16-le")
         pos += 2 + 2 * length
-        kind = data[pos]
-        if kind in (0xE7, 0xA7, 0xEF, 0xAF):
-            maxlen, = struct.unpack_from("<H", data, pos + 1)
-            pos += 8
-            if maxlen == 0xFFFF:
-                total, = struct.unpack_from("<Q", data, pos)
-                pos, value = pos + 8, b""
-                while total != 0xFFFFFFFFFFFFFFFF:
-                    chunk, = struct.unpack_from("<I", data, pos)
-                    value, pos = value + data[pos + 4:pos + 4 + chunk], pos + 4 + chunk
-                    if not chunk:
-                        break
-            else:
-                size, = struct.unpack_from("<H", data, pos)
-                value, pos = (None if size == 0xFFFF else data[pos + 2:pos + 2 + size]), pos + 2 + (size % 0xFFFF)
-        elif kind in (0x63, 0x23):
-            size, = struct.unpack_from("<I", data, pos + 10)
-            value, pos = data[pos + 14:pos + 14 + size], pos + 14 + size
-        else:
-            raise SqlError(8016, "The stand-in does not take parameters of type 0x%02X" % kind)
-        if value is not None:
-            value = value.decode("utf-16-le" if kind in (0xE7, 0xEF, 0x63) else "latin-1")
+        if data[pos] != 0xE7:
+            raise SqlError(8016, "The stand-in takes NVARCHAR parameters alone, not type 0x%02X." % data[pos])
+        size, = struct.unpack_from("<H", data, pos + 8)
+        value = None if size == 0xFFFF else data[pos + 10:pos + 10 + size].decode("utf-16-le")
+        pos += 10 + size % 0xFFFF
         found.append((name, value))
     return found
 
@@ -161,7 +144,7 @@ class Connection(socketserver.BaseRequestHandler):
             self.request.sendall(struct.pack(">BBHHBB", 4, int(last), len(chunk) + 8, 0, (number + 1) % 256, 0) + chunk)
 
     def handle(self):
-        self.packet_size, self.database, server = 4096, None, self.server
+        self.packet_size, self.database = 4096, None
         while True:
             message = self.receive()
             if message is None:
