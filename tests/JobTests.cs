@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -67,25 +68,42 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             return (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
-        /// <summary>Selects a node as a user does; a SecurityForm that opens is answered with the
-        /// login given, or cancelled when the user is null.</summary>
-        private static void Select(MainForm form, TreeNode node, string user = null, string password = null)
+        /// <summary>Does what a user does; each window that it opens is answered, after fill, with its
+        /// button of the text given. Returns the texts that the windows held.</summary>
+        private static List<string> Answering(string answer, Action act, Action<Form> fill = null)
         {
+            List<string> shown = new List<string>();
             Timer timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                SecurityForm dialog = Application.OpenForms.OfType<SecurityForm>().FirstOrDefault();
-                if (dialog != null && dialog.Visible)
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
                 {
-                    timer.Stop();
-                    Get<TextBox>(dialog, "txtUser").Text = user;
-                    Get<TextBox>(dialog, "txtPassword").Text = password;
-                    Get<Button>(dialog, user == null ? "btnCancel" : "btnOK").PerformClick();
+                    shown.AddRange(dialog.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(dialog)).Where(t => !string.IsNullOrEmpty(t)));
+                    fill?.Invoke(dialog);
+                    dialog.Controls.OfType<Button>().First(b => b.Text == answer).PerformClick();
                 }
             };
             timer.Start();
-            Get<TreeView>(form, "trList").SelectedNode = node;
+            act();
             timer.Stop();
+            return shown;
+        }
+
+        private static List<string> Click(MainForm form, string button, string answer)
+        {
+            return Answering(answer, () => Get<Button>(form, button).PerformClick());
+        }
+
+        /// <summary>Selects a node; a SecurityForm that opens is answered with the login given, or
+        /// cancelled when the user is null.</summary>
+        private static void Select(MainForm form, TreeNode node, string user = null, string password = null)
+        {
+            Answering(user == null ? "Cancel" : "OK", () => Get<TreeView>(form, "trList").SelectedNode = node, dialog =>
+            {
+                Get<TextBox>(dialog, "txtUser").Text = user;
+                Get<TextBox>(dialog, "txtPassword").Text = password;
+            });
         }
 
         private TreeNode AddServer(MainForm form)
@@ -129,6 +147,26 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
+        public void Job4_SelectSavePathShowsTheFolderPicked()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            Get<FolderBrowserDialog>(form, "folderBrowserDialog1").SelectedPath = Path.GetTempPath();
+            Click(form, "btnSavePath", "OK");
+            Assert.Equal(Path.GetTempPath().TrimEnd('/'), Get<Label>(form, "lblOutPath").Text.TrimEnd('/'));
+        }
+
+        [Fact]
+        public void Job6_GenerateWithoutDatabaseOrFolderSaysWhatIsMissing()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            Assert.Equal(new[] { "Please select a database!", "Please select a output path!" }, Click(form, "btnGenerator", "OK"));
+            Get<Label>(form, "lblOutPath").Text = Path.GetTempPath();
+            Assert.Equal(new[] { "Please select a database!" }, Click(form, "btnGenerator", "OK"));
+        }
+
+        [Fact]
         public void Job5_GenerateWritesTheSolutionWithOneEntityPerUserTable()
         {
             MainForm form = new MainForm();
@@ -139,17 +177,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             Directory.CreateDirectory(folder);
             Get<Label>(form, "lblOutPath").Text = folder;
             Get<TextBox>(form, "txtNS").Text = "";
-            Timer timer = new Timer { Interval = 50 };
-            timer.Tick += delegate
-            {
-                foreach (Form message in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                {
-                    timer.Stop();
-                    message.Close();
-                }
-            };
-            timer.Start();
-            Get<Button>(form, "btnGenerator").PerformClick();
+            Assert.Equal(new[] { "Generate successfully!" }, Click(form, "btnGenerator", "OK"));
 
             string project = Path.Combine(folder, "Fabrikam");
             string csproj = File.ReadAllText(Path.Combine(project, "Fabrikam.csproj"));
