@@ -112,6 +112,16 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             return Get<TreeView>(form, "trList").Nodes[0].Nodes.Add(server.DataSource);
         }
 
+        /// <summary>A main form on which a user logged in to the stand-in and picked the database Shop.</summary>
+        private MainForm ShopPicked()
+        {
+            MainForm form = new MainForm();
+            TreeNode node = AddServer(form);
+            Select(form, node, "sa", "pw");
+            Select(form, node.Nodes.Cast<TreeNode>().Single(n => n.Text == "Shop"));
+            return form;
+        }
+
         [Fact]
         public void Job1_ServicesListsTheServersInTheRegistry()
         {
@@ -139,10 +149,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         [Fact]
         public void Job3_DatabaseSelectionShowsTheWholeConnectionString()
         {
-            MainForm form = new MainForm();
-            TreeNode node = AddServer(form);
-            Select(form, node, "sa", "pw");
-            Select(form, node.Nodes.Cast<TreeNode>().Single(n => n.Text == "Shop"));
+            MainForm form = ShopPicked();
             Assert.Equal("Initial Catalog=Shop;Data Source=" + server.DataSource + ";User ID=sa;Password=pw;", Get<TextBox>(form, "txtConnString").Text);
         }
 
@@ -157,22 +164,9 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job6_GenerateWithoutDatabaseOrFolderSaysWhatIsMissing()
-        {
-            MainForm form = new MainForm();
-            form.Show();
-            Assert.Equal(new[] { "Please select a database!", "Please select a output path!" }, Click(form, "btnGenerator", "OK"));
-            Get<Label>(form, "lblOutPath").Text = Path.GetTempPath();
-            Assert.Equal(new[] { "Please select a database!" }, Click(form, "btnGenerator", "OK"));
-        }
-
-        [Fact]
         public void Job5_GenerateWritesTheSolutionWithOneEntityPerUserTable()
         {
-            MainForm form = new MainForm();
-            TreeNode node = AddServer(form);
-            Select(form, node, "sa", "pw");
-            Select(form, node.Nodes.Cast<TreeNode>().Single(n => n.Text == "Shop"));
+            MainForm form = ShopPicked();
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             Get<Label>(form, "lblOutPath").Text = folder;
@@ -192,6 +186,16 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             AssertColumns(project, "Order__Lines", "Order Lines", "[Primary(\"OrderID\")]", "int\tOrderID", "[Primary(\"LineNo\")]", "int\tLineNo",
                 "[Column(\"Qty\")]", "Double\tQty");
             AssertColumns(project, "Audit__Log", "Audit__Log", "[Primary(\"Entry\")]", "long\tEntry", "[Column(\"Body\")]", "string\tBody");
+        }
+
+        [Fact]
+        public void Job6_GenerateWithoutDatabaseOrFolderSaysWhatIsMissing()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            Assert.Equal(new[] { "Please select a database!", "Please select a output path!" }, Click(form, "btnGenerator", "OK"));
+            Get<Label>(form, "lblOutPath").Text = Path.GetTempPath();
+            Assert.Equal(new[] { "Please select a database!" }, Click(form, "btnGenerator", "OK"));
         }
 
         private static void AssertColumns(string project, string entity, string table, params string[] lines)
