@@ -18,7 +18,7 @@ namespace MsSqlGenerator.Tests
     /// </summary>
     public class StandIn : IDisposable
     {
-        public const string Database = @"
+        private const string Database = @"
 CREATE TABLE [Products] ([ProductID] int IDENTITY(1,1) PRIMARY KEY, [Name] nvarchar(50), [Stamp] timestamp, [Price] money);
 CREATE TABLE [Order Lines] ([OrderID] int NOT NULL, [LineNo] smallint NOT NULL, [Qty] float, PRIMARY KEY ([OrderID], [LineNo]));
 CREATE TABLE [Audit__Log] ([Entry] bigint PRIMARY KEY, [Body] ntext);
