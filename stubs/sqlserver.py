@@ -50,9 +50,11 @@ def result_set(columns, rows):
         for name, value in zip(columns, row):
             if name in INT_COLUMNS:
                 meta += b"\x00" if value is None else struct.pack("<Bi", 4, value)
+            elif value is None:
+                meta += b"\xFF\xFF"
             else:
-                text = b"" if value is None else str(value).encode("utf-16-le")
-                meta += b"\xFF\xFF" if value is None else struct.pack("<H", len(text)) + text
+                text = str(value).encode("utf-16-le")
+                meta += struct.pack("<H", len(text)) + text
     return meta
 
 
