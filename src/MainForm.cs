@@ -453,6 +453,7 @@ namespace MsSqlGenerator
                     trList.Nodes[0].Nodes.Add(valName[i]);
                 }
             }
+            myKey.Close();
         }
 
         private void trList_AfterSelect(object sender, TreeViewEventArgs e)
@@ -505,7 +506,10 @@ namespace MsSqlGenerator
                 }
                 dr.Close();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
             finally { con.Close(); }
         }
 

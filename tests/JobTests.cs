@@ -101,8 +101,11 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         {
             Answering(user == null ? "Cancel" : "OK", () => Get<TreeView>(form, "trList").SelectedNode = node, dialog =>
             {
-                Get<TextBox>(dialog, "txtUser").Text = user;
-                Get<TextBox>(dialog, "txtPassword").Text = password;
+                if (dialog is SecurityForm)
+                {
+                    Get<TextBox>(dialog, "txtUser").Text = user;
+                    Get<TextBox>(dialog, "txtPassword").Text = password;
+                }
             });
         }
 
