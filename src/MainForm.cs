@@ -270,7 +270,7 @@ namespace MsSqlGenerator
 
             // Get Server Tables Info
 
-            string connectionString = InitialCatelog + DataSource + SecurityString;
+            string connectionString = txtConnString.Text;
 
             SqlConnection con = new SqlConnection(connectionString);
             SqlCommand com = new SqlCommand();
@@ -477,9 +477,13 @@ namespace MsSqlGenerator
                 }
                 else if (e.Node.Parent.Parent.Text == "Services")
                 {
+                    // The database's own server, and the login that listed its databases, complete
+                    // the string, whichever server was selected since.
+                    DataSource = string.Format("Data Source={0};", e.Node.Parent.Text);
+                    SecurityString = (string)e.Node.Parent.Tag;
                     InitialCatelog = string.Format("Initial Catalog={0};", e.Node.Text);
-                    // The generate step checks only that this text box is non-empty, so a database
-                    // must be picked before generating.
+                    // The generate step connects with this text, so a database must be picked
+                    // before generating.
                     txtConnString.Text = InitialCatelog + DataSource + SecurityString;
                 }
             }
@@ -500,6 +504,7 @@ namespace MsSqlGenerator
                 // Each database name becomes a child of the server node, once however often the
                 // server is selected.
                 node.Nodes.Clear();
+                node.Tag = SecurityString;
                 while (dr.Read())
                 {
                     node.Nodes.Add(dr["Name"].ToString());

@@ -109,19 +109,22 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             });
         }
 
-        private TreeNode AddServer(MainForm form)
+        private TreeNode AddServer(MainForm form, string dataSource = null)
         {
             form.Show();
-            return Get<TreeView>(form, "trList").Nodes[0].Nodes.Add(server.DataSource);
+            return Get<TreeView>(form, "trList").Nodes[0].Nodes.Add(dataSource ?? server.DataSource);
         }
 
-        /// <summary>A main form on which a user logged in to the stand-in and picked the database Shop.</summary>
+        /// <summary>A main form on which a user logged in to the stand-in, was refused at the same stand-in
+        /// under another name, picked the database Shop under the first name, then logged in under the other.</summary>
         private MainForm ShopPicked()
         {
             MainForm form = new MainForm();
-            TreeNode node = AddServer(form);
+            TreeNode node = AddServer(form), other = AddServer(form, server.DataSource.Replace("localhost", "127.0.0.1"));
             Select(form, node, "sa", "pw");
+            Select(form, other, "sa", "wrong");
             Select(form, node.Nodes.Cast<TreeNode>().Single(n => n.Text == "Shop"));
+            Select(form, other, "sa", "pw");
             return form;
         }
 
