@@ -207,8 +207,8 @@ namespace MsSqlGenerator
         {
             if (!string.IsNullOrEmpty(txtConnString.Text) && !string.IsNullOrEmpty(lblOutPath.Text))
             {
-                // The button is disabled during generation. Generation runs on the UI thread, and
-                // the success message appears even when table queries failed silently inside.
+                // The button is disabled during generation, which runs on the UI thread. A failure
+                // is shown in place of the success message, and the button is enabled again.
                 btnGenerator.Enabled = false;
 
                 if (string.IsNullOrEmpty(txtNS.Text))
@@ -217,9 +217,16 @@ namespace MsSqlGenerator
                     // project folder and files.
                     txtNS.Text = "Fabrikam";
                 }
-                CreateProject();
+                try
+                {
+                    CreateProject();
 
-                MessageBox.Show("Generate successfully!");
+                    MessageBox.Show("Generate successfully!");
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
                 btnGenerator.Enabled = true;
             }
             else
@@ -299,14 +306,13 @@ namespace MsSqlGenerator
                 }
                 dr.Close();
             }
-            catch { }
             finally { con.Close(); }
 
             #region Create csproj file.
 
             // #Items receives one Compile element per table found by sp_tables, so the project
-            // lists exactly the files written below. If the table query fails, the project is
-            // still written with no items.
+            // lists exactly the files written below. If the table query fails, generation stops
+            // before the project is written.
             string csprojString = Properties.Resources.CSPROJ.Replace("#NS", projectName).Replace("#PID", projectid).Replace("#Items", entityXMLnames.ToString());
 
             File.WriteAllText(projectPath + "\\" + projectName + ".csproj", csprojString);
@@ -335,8 +341,8 @@ namespace MsSqlGenerator
                     com.CommandText = sqlpk;
                     DataSet ds = new DataSet();
                     // The adapter opens and closes the connection itself when it is closed, which
-                    // is why the key query runs before con.Open below. It runs outside the try, so
-                    // a failure here ends the whole generation.
+                    // is why the key query runs before con.Open below. A failure here, as in the
+                    // try below, ends the whole generation.
                     SqlDataAdapter adpt = new SqlDataAdapter(com);
                     adpt.Fill(ds);
                     DataTable dt = ds.Tables[0];
@@ -384,7 +390,6 @@ namespace MsSqlGenerator
                             .Replace("#TABNAME", tmpName).Replace("#ENTITYNAME", tmpName.Replace(" ", "__")).Replace("#COLUMNS", columnElements.ToString());
                         File.WriteAllText(projectPath + "\\" + tmpName.Replace(" ", "__") + ".cs", entityString);
                     }
-                    catch { }
                     finally { con.Close(); }
                 }
             }

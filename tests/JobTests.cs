@@ -51,6 +51,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         public void Dispose()
         {
             process.Kill();
+            process.WaitForExit();
         }
     }
 
@@ -117,15 +118,23 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
 
         /// <summary>A main form on which a user logged in to the stand-in, was refused at the same stand-in
         /// under another name, picked the database Shop under the first name, then logged in under the other.</summary>
-        private MainForm ShopPicked()
+        private MainForm ShopPicked(StandIn on = null)
         {
             MainForm form = new MainForm();
-            TreeNode node = AddServer(form), other = AddServer(form, server.DataSource.Replace("localhost", "127.0.0.1"));
+            string dataSource = (on ?? server).DataSource;
+            TreeNode node = AddServer(form, dataSource), other = AddServer(form, dataSource.Replace("localhost", "127.0.0.1"));
             Select(form, node, "sa", "pw");
             Select(form, other, "sa", "wrong");
             Select(form, node.Nodes.Cast<TreeNode>().Single(n => n.Text == "Shop"));
             Select(form, other, "sa", "pw");
             return form;
+        }
+
+        private static List<string> Generate(MainForm form, string folder)
+        {
+            Get<Label>(form, "lblOutPath").Text = folder;
+            Get<TextBox>(form, "txtNS").Text = "";
+            return Click(form, "btnGenerator", "OK");
         }
 
         [Fact]
@@ -174,10 +183,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         {
             MainForm form = ShopPicked();
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            Get<Label>(form, "lblOutPath").Text = folder;
-            Get<TextBox>(form, "txtNS").Text = "";
-            Assert.Equal(new[] { "Generate successfully!" }, Click(form, "btnGenerator", "OK"));
+            Assert.Equal(new[] { "Generate successfully!" }, Generate(form, folder));
 
             string project = Path.Combine(folder, "Fabrikam");
             string csproj = File.ReadAllText(Path.Combine(project, "Fabrikam.csproj"));
@@ -192,6 +198,20 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
             AssertColumns(project, "Order__Lines", "Order Lines", "[Primary(\"OrderID\")]", "int\tOrderID", "[Primary(\"LineNo\")]", "int\tLineNo",
                 "[Column(\"Qty\")]", "Double\tQty");
             AssertColumns(project, "Audit__Log", "Audit__Log", "[Primary(\"Entry\")]", "long\tEntry", "[Column(\"Body\")]", "string\tBody");
+        }
+
+        [Fact]
+        public void Job5_GenerateShowsAFailedTableListingOrEntityWriteInsteadOfSuccess()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "Fabrikam", "Products.cs"));
+            Assert.NotEqual("Generate successfully!", Assert.Single(Generate(ShopPicked(), folder)));
+            MainForm form;
+            using (StandIn stopped = new StandIn())
+            {
+                form = ShopPicked(stopped);
+            }
+            Assert.NotEqual("Generate successfully!", Assert.Single(Generate(form, folder + "-stopped")));
         }
 
         [Fact]
