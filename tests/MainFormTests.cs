@@ -55,11 +55,11 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
     }
 
-    public class JobTests : IClassFixture<StandIn>
+    public class MainFormTests : IClassFixture<StandIn>
     {
         private readonly StandIn server;
 
-        public JobTests(StandIn server)
+        public MainFormTests(StandIn server)
         {
             this.server = server;
         }
@@ -138,7 +138,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job1_ServicesListsTheServersInTheRegistry()
+        public void ServicesListsTheServersInTheRegistry()
         {
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Client\SuperSocketNetLib\LastConnect").SetValue("testserver", "DBMSSOCN,testserver");
             MainForm form = new MainForm();
@@ -148,7 +148,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job2_AcceptedLoginListsTheDatabasesOnceAndRefusedOrCancelledNone()
+        public void AcceptedLoginListsTheDatabasesOnceAndRefusedOrCancelledNone()
         {
             MainForm form = new MainForm();
             TreeNode accepted = AddServer(form), refused = AddServer(form), cancelled = AddServer(form);
@@ -162,14 +162,14 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job3_DatabaseSelectionShowsTheWholeConnectionString()
+        public void DatabaseSelectionShowsTheWholeConnectionString()
         {
             MainForm form = ShopPicked();
             Assert.Equal("Initial Catalog=Shop;Data Source=" + server.DataSource + ";User ID=sa;Password=pw;", Get<TextBox>(form, "txtConnString").Text);
         }
 
         [Fact]
-        public void Job4_SelectSavePathShowsTheFolderPicked()
+        public void SelectSavePathShowsTheFolderPicked()
         {
             MainForm form = new MainForm();
             form.Show();
@@ -179,7 +179,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job5_GenerateWritesTheSolutionWithOneEntityPerUserTable()
+        public void GenerateWritesTheSolutionWithOneEntityPerUserTable()
         {
             MainForm form = ShopPicked();
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -201,7 +201,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job5_GenerateShowsAFailedTableListingOrEntityWriteInsteadOfSuccess()
+        public void GenerateShowsAFailedTableListingOrEntityWriteInsteadOfSuccess()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(folder, "Fabrikam", "Products.cs"));
@@ -215,7 +215,7 @@ CREATE VIEW [ProductNames] AS SELECT [Name] FROM [Products];";
         }
 
         [Fact]
-        public void Job6_GenerateWithoutDatabaseOrFolderSaysWhatIsMissing()
+        public void GenerateWithoutDatabaseOrFolderSaysWhatIsMissing()
         {
             MainForm form = new MainForm();
             form.Show();
